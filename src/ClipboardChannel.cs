@@ -1,0 +1,1 @@
+record ClipboardChannel(string Host, int Port, string Token, string Ui, string Agent, int MinApp);
