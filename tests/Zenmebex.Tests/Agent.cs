@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using System.Text;
+
+/// <summary>
+/// 시험에서 Zenmebex.exe 를 사용자가 켜듯 mono 로 켠다. 설정·로그·본딩 파일은 시험마다 새 폴더(XDG_DATA_HOME)에,
+/// 라디오는 시험마다 다른 포트에 둔다.
+/// </summary>
+sealed class Agent : IDisposable
+{
+    static int s_port = 48100 + Process.GetCurrentProcess().Id % 500 * 2;
+
+    public static string Exe => Path.Combine(AppContext.BaseDirectory, "Zenmebex.exe");
+
+    public readonly string Home = Path.Combine(Path.GetTempPath(), "zenmebex-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+    public readonly int RadioPort = Interlocked.Add(ref s_port, 2);
+    public readonly Dictionary<string, string> Env = new();
+    readonly StringBuilder _output = new();
+    Process? _process;
+
+    public Agent() => Directory.CreateDirectory(Home);
+
+    /// <summary>LocalApplicationData/Zenmebex (Mono 에서는 XDG_DATA_HOME/Zenmebex).</summary>
+    public string DataDir => Path.Combine(Home, "Zenmebex");
+
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
+    public Agent Start(params string[] args)
+    {
+        var info = new ProcessStartInfo("mono", "--debug \"" + Exe + "\" " + string.Join(" ", args))
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+            WorkingDirectory = AppContext.BaseDirectory,
+        };
+        info.EnvironmentVariables["XDG_DATA_HOME"] = Home;
+        info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, "config");
+        info.EnvironmentVariables["ZENMEBEX_RADIO_PORT"] = RadioPort.ToString();
+        foreach (var pair in Env) info.EnvironmentVariables[pair.Key] = pair.Value;
+        _process = new Process { StartInfo = info };
+        _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+        _process.Start();
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        return this;
+    }
+
+    /// <summary>끝날 때까지 기다려 종료 코드를 준다. 시간 안에 안 끝나면 죽이고 실패한다.</summary>
+    public int Wait(int seconds = 60)
+    {
+        if (!_process!.WaitForExit(seconds * 1000))
+        {
+            _process.Kill();
+            throw new TimeoutException($"{seconds}초 안에 끝나지 않았다:\n{Output}");
+        }
+        _process.WaitForExit();
+        return _process.ExitCode;
+    }
+
+    /// <summary>출력에 text 가 나올 때까지 기다린다.</summary>
+    public void WaitFor(string text, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Output.Contains(text))
+        {
+            if (DateTime.UtcNow > until || _process!.HasExited && !Output.Contains(text))
+                throw new TimeoutException($"'{text}' 가 나오지 않았다:\n{Output}");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>한 번 켜서 끝날 때까지 돌린다.</summary>
+    public static (int Code, string Output) Run(params string[] args)
+    {
+        using var agent = new Agent().Start(args);
+        var code = agent.Wait(120);
+        return (code, agent.Output);
+    }
+
+    public void Dispose()
+    {
+        try { if (_process is { HasExited: false }) _process.Kill(); } catch (InvalidOperationException) { }
+        _process?.Dispose();
+        try { Directory.Delete(Home, true); } catch (IOException) { }
+    }
+}
