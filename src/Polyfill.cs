@@ -17,6 +17,11 @@ static class NewerApis
         }
     }
 
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
     extension(Guid guid)
     {
         /// <summary>bigEndian 이면 RFC 4122 순서(글로 쓴 순서)의 바이트.</summary>
@@ -37,6 +42,11 @@ namespace System.Runtime.CompilerServices
     /// <summary>배열의 범위(array[a..b])를 컴파일러가 잘라 내는 곳.</summary>
     static class RuntimeHelpers
     {
+        /// <summary>fixed (char* p = 문자열) 이 쓰는 값: 이름이 같은 이 클래스가 가리므로 런타임의 것을 넘겨준다.</summary>
+        public static int OffsetToStringData { get; } = (int)typeof(object).Assembly
+            .GetType("System.Runtime.CompilerServices.RuntimeHelpers")!.GetProperty("OffsetToStringData")!.GetValue(null)!;
+
+
         public static T[] GetSubArray<T>(T[] array, Range range)
         {
             var (offset, length) = range.GetOffsetAndLength(array.Length);
