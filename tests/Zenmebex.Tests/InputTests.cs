@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using Xunit;
+
+/// 노트북 마우스·키보드를 아이패드로: 화면 끝을 넘어가고(xdotool), 라디오 쪽 아이패드가 HID 보고를 받고, 되밀면 돌아온다.
+public class InputTests
+{
+    const string HidReport = "00002a4d-0000-1000-8000-00805f9b34fb";
+
+    [Fact]
+    public void InputTestRunsTheSelfTests()
+    {
+        var (code, output) = Agent.Run("--input-test");
+        Assert.True(code == 0, output);
+        Assert.Contains("cross: ok", output);
+        Assert.Contains("keys: ok", output);
+        Assert.Contains("ghost: ok", output);
+    }
+
+    [Fact]
+    public void PointerCrossesToTheTabletTypesThereAndComesBack()
+    {
+        using var agent = new Agent();
+        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
+        agent.Start("/autostart");
+        agent.WaitFor("[BLE] advertising service", 60);
+        agent.WaitFor("[cross] 포인터를 지켜본다", 60);
+        using var tablet = new Tablet(agent);
+        Assert.Equal("ok", tablet.PairAndHello());
+        agent.WaitFor("[hid] 다시 세웠다");   // 페어링 뒤 HID 서비스를 새로 세운다: 그 칸을 구독한다
+        var reports = new HashSet<string>();
+        Subscribe(tablet, reports);
+        var width = int.Parse(Xdotool("getdisplaygeometry").Split(' ')[0]);
+
+        // 앱이 열려 있다고 말하기 전에는 끝에 닿아도 노트북에 남는다
+        Xdotool("mousemove 100 500");
+        Xdotool($"mousemove {width - 1} 500");
+        agent.WaitFor("[cross] 아이패드로 못 넘어간다 — 아이패드 앱이 열려 있지 않다");
+        Assert.False(PointerCrossing());
+
+        Xdotool("mousemove 100 500");
+        Assert.Equal("ok", tablet.Write(Tablet.Awake, "\u0001"));
+        Xdotool($"mousemove {width - 1} 500");
+        agent.WaitFor("[cross] 아이패드로 넘어갔다");
+        agent.WaitFor("[hid] 키보드를 붙인다");
+        Subscribe(tablet, reports);
+        agent.WaitFor("[hid] keyboard subscribers: 1");
+        Assert.Equal("ok", tablet.Write(Tablet.Awake, "\u0001"));
+
+        // 움직임은 마우스 보고로 가고 노트북 커서는 붙들린 채다
+        var held = Xdotool("getmouselocation");
+        Xdotool("mousemove_relative -- 40 0");
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 00280000")));
+        Assert.Equal(held, Xdotool("getmouselocation"));
+        Xdotool("click 1");
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 01000000")));
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 00000000")));
+
+        // 키는 키보드 보고로: a, 윈도우식 Ctrl+C 는 ⌘C
+        Xdotool("type a");
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 0000040000000000")));
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 0000000000000000")));
+        Xdotool("key ctrl+c");
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 0800060000000000")));
+        Xdotool("key Menu");   // 아이패드에 없는 메뉴 키: 화면 키보드 키를 눌렀다 뗀다
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 01")));
+        Assert.NotNull(tablet.WaitNotify(line => line.EndsWith(" 00")));
+
+        // 간 만큼보다 더 되밀면 노트북으로, 아이패드 쪽 끝 안쪽에
+        Xdotool("mousemove_relative -- -100 0");
+        agent.WaitFor("[cross] 노트북으로 돌아왔다 — 노트북 쪽 끝 너머로 되밀었다");
+        Assert.StartsWith($"x:{width - 9} ", Xdotool("getmouselocation"));
+
+        bool PointerCrossing() => agent.Output.Contains("[cross] 아이패드로 넘어갔다");
+    }
+
+    /// 아이패드처럼 HID 보고 칸을 모두 구독한다(마우스 4바이트, 키보드 8바이트, 화면 키보드 키 1바이트).
+    static void Subscribe(Tablet tablet, HashSet<string> done)
+    {
+        foreach (var line in tablet.List().Where(l => l.StartsWith("char ") && l.Contains(HidReport)))
+            if (done.Add(line.Split(' ')[1]))
+                Assert.Equal("ok", tablet.Send("subscribe " + line.Split(' ')[1]));
+    }
+
+    static string Xdotool(string args)
+    {
+        using var process = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd().Trim();
+        process.WaitForExit();
+        Thread.Sleep(100);
+        return output;
+    }
+}
