@@ -218,7 +218,7 @@ internal sealed class MainWindow : Form
         Application.DoEvents();
 
         using var bitmap = new Bitmap(shot.Width, shot.Height);
-        shot.DrawToBitmap(bitmap, new Rectangle(0, 0, shot.Width, shot.Height));
+        ControlPicture.Draw(shot, bitmap, new Rectangle(0, 0, shot.Width, shot.Height));
         if (shot == window)
         {
             // The PIN sheet is drawn on its own and laid over the window.
@@ -330,7 +330,7 @@ internal sealed class MainWindow : Form
         Size area = ClientSize;
 
         var shot = new Bitmap(Math.Max(1, area.Width), Math.Max(1, area.Height));
-        _column.DrawToBitmap(shot, new Rectangle(_column.Location, _column.Size));
+        ControlPicture.Draw(_column, shot, new Rectangle(_column.Location, _column.Size));
 
         var card = new Rectangle(0, 0,
             Math.Max(_pinTitle.PreferredWidth, _pinDigits.PreferredWidth) + unit * 4,
@@ -372,7 +372,7 @@ internal sealed class MainWindow : Form
     {
         if (!_sheet.Visible) return null;
         var image = new Bitmap(_sheet.Width, _sheet.Height);
-        _sheet.DrawToBitmap(image, new Rectangle(Point.Empty, _sheet.Size));
+        ControlPicture.Draw(_sheet, image, new Rectangle(Point.Empty, _sheet.Size));
         return image;
     }
 
