@@ -188,7 +188,7 @@ internal class Program
         else if (args.Contains("--clipboard-test")) await ClipboardImageChannel.SelfTestAsync();
         else if (args.Contains("--update-test")) Environment.ExitCode = SelfUpdate.SelfTest() ? 0 : 1;
         else if (args.Contains("--stream-auth-test")) Environment.ExitCode = await StreamServer.AuthSelfTestAsync() ? 0 : 1;
-        else if (args.Contains("--stream-test")) await StreamServer.RunAsync(47823, 8);
+        else if (args.Contains("--stream-test")) { Console.WriteLine("[stream server] token " + StreamServer.Token); await StreamServer.RunAsync(47823, 8); }
         else
         {
             var moved = Environment.GetEnvironmentVariable("ZENMEBEX_MOVED_FROM");
@@ -214,6 +214,7 @@ internal class Program
                 Application.EnableVisualStyles();
                 window = new MainWindow(args.Contains("/autostart"), true);
                 UpdateNotice.ShowOnce();
+                if (!Settings.Existed) window.Shown += (_, _) => new FirstRunWindow { StartPosition = FormStartPosition.CenterParent }.Show(window);
                 windowReady.Set();
                 Application.Run(window);
             });
