@@ -216,7 +216,11 @@ internal class Program
                 UpdateNotice.ShowOnce();
                 if (!Settings.Existed) window.Shown += (_, _) => new FirstRunWindow { StartPosition = FormStartPosition.CenterParent }.Show(window);
                 windowReady.Set();
-                Application.Run(window);
+                // 숨겨 켜진 창은 Load 전이라 MainForm 으로 넘기면 Mono 는 Timer 를 안 돌린다 — 창 없는 context 로 돌리고 창이 닫히면 끝낸다.
+                var context = new ApplicationContext();
+                window.FormClosed += (_, _) => context.ExitThread();
+                window.Show();
+                Application.Run(context);
             });
             windowThread.SetApartmentState(ApartmentState.STA);
             windowThread.Start();
