@@ -17,7 +17,25 @@ sealed class Agent : IDisposable
     readonly StringBuilder _output = new();
     Process? _process;
 
-    public Agent() => Directory.CreateDirectory(Home);
+    /// <summary>저장소의 stubs 폴더(윈도우 도구의 대역은 stubs/tools).</summary>
+    public static string Stubs
+    {
+        get
+        {
+            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+                if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "tools"))) return Path.Combine(dir.FullName, "stubs");
+            throw new DirectoryNotFoundException("stubs/tools");
+        }
+    }
+
+    public Agent()
+    {
+        Directory.CreateDirectory(Home);
+        // 윈도우라면 늘 있는 도구(pnputil, netsh)는 대역이 받고, 업데이트 피드는 아무도 안 받는 루프백이다: 진짜 서버는 부르지 않는다.
+        Env["PATH"] = Path.Combine(Stubs, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
+        Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
+        Env["HOME"] = Home;
+    }
 
     /// <summary>LocalApplicationData/Zenmebex (Mono 에서는 XDG_DATA_HOME/Zenmebex).</summary>
     public string DataDir => Path.Combine(Home, "Zenmebex");

@@ -10,18 +10,10 @@ public class DisplayTests : IDisposable
 {
     static readonly Color Blue = Color.FromArgb(40, 90, 200);
     static readonly string Bin = Path.GetDirectoryName(Agent.Exe)!;   // 에이전트가 capture-test.png 따위를 쓰는 곳
-    static readonly string Tools = FindTools();
     readonly string _state = Path.Combine(Path.GetTempPath(), "zenmebex-display-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     readonly string _display;
     readonly Process _x;
     readonly List<Process> _shown = new();
-
-    static string FindTools()
-    {
-        for (var dir = new DirectoryInfo(Bin); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "tools"))) return Path.Combine(dir.FullName, "stubs", "tools");
-        throw new DirectoryNotFoundException("stubs/tools");
-    }
 
     public DisplayTests()
     {
@@ -52,16 +44,13 @@ public class DisplayTests : IDisposable
         return output;
     }
 
-    void InstallDriver() => Tool(Path.Combine(Tools, "pnputil"), "/add-driver zenmebexdisplay.inf /install");
+    void InstallDriver() => Tool(Path.Combine(Agent.Stubs, "tools", "pnputil"), "/add-driver zenmebexdisplay.inf /install");
 
     Agent Prepared()
     {
         var agent = new Agent();
         agent.Env["DISPLAY"] = _display;
         agent.Env["ZENMEBEX_STANDIN_STATE"] = _state;
-        agent.Env["HOME"] = agent.Home;
-        agent.Env["PATH"] = Tools + ":" + Environment.GetEnvironmentVariable("PATH");
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";   // 아무도 안 받는 루프백
         return agent;
     }
 

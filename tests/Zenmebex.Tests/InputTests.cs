@@ -20,7 +20,6 @@ public class InputTests
     public void PointerCrossesToTheTabletTypesThereAndComesBack()
     {
         using var agent = new Agent();
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
         agent.Start("/autostart");
         agent.WaitFor("[BLE] advertising service", 60);
         agent.WaitFor("[cross] 포인터를 지켜본다", 60);

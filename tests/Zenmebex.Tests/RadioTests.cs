@@ -8,7 +8,6 @@ public class RadioTests
     static Agent Ble(Agent? agent = null, params string[] args)
     {
         agent ??= new Agent();
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
         agent.Start(args.Length == 0 ? new[] { "--ble" } : args).WaitFor("[BLE] advertising service", 60);
         agent.WaitFor("[beacon] a67f6616");
         return agent;
@@ -101,11 +100,11 @@ public class RadioTests
     [Fact]
     public void VideoAddressOnlyWithDriverAndFirewallAndNobodyElseStreaming()
     {
-        using var agent = Ble(Tools(new Agent()));
+        using var agent = Ble(new Agent());
         using var pad = new Tablet(agent, bonded: true);
         Assert.Equal("ok", pad.SayHello("iPad", ip: "10.0.0.9"));
         Assert.Equal("error 132", pad.Read(Tablet.Video));
-        using (var install = Tools(new Agent()))
+        using (var install = new Agent())
         {
             install.Env["XDG_DATA_HOME"] = agent.Home;
             Assert.Equal(0, install.Start("--install").Wait());
@@ -175,13 +174,5 @@ public class RadioTests
             if (id.Length > 0) { System.Diagnostics.Process.Start("xdotool", $"mousemove --window {id} 5 5 click 1")!.WaitForExit(); Thread.Sleep(500); return; }
             if (DateTime.UtcNow > until) throw new TimeoutException(name + " 이(가) 보이지 않는다");
         }
-    }
-
-    static Agent Tools(Agent agent)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "tools"))) dir = dir.Parent!;
-        agent.Env["PATH"] = Path.Combine(dir.FullName, "stubs", "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
-        return agent;
     }
 }

@@ -4,16 +4,6 @@ using Xunit;
 /// 설정·기록·공유 스위치·--reset, 그리고 설치 자리(Setup).
 public class SettingsTests
 {
-    static Agent Make(bool tools = false)
-    {
-        var agent = new Agent();
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
-        agent.Env["HOME"] = agent.Home;   // Mono 의 HKCU 는 ~/.mono/registry
-        if (tools)
-            agent.Env["PATH"] = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/tools")) + ":" + Environment.GetEnvironmentVariable("PATH");
-        return agent;
-    }
-
     static string Settings(Agent agent) => Path.Combine(agent.DataDir, "settings.json");
 
     static void Until(Func<bool> done, Agent agent, int seconds = 20)
@@ -25,9 +15,9 @@ public class SettingsTests
     [Fact]
     public void WhatTheTabletSwitchesIsKeptAcrossARestart()
     {
-        // /restart: 옮기지 않고 창을 띄운 채 켠다(숨긴 창의 타이머는 Mono 에서 돌지 않아 저장도 안 된다).
+        // /restart: 설치 자리로 옮기지 않고 그 자리에서 켠다.
         string saved;
-        using (var first = Make(tools: true).Start("/restart"))
+        using (var first = new Agent().Start("/restart"))
         {
             first.WaitFor("[BLE] advertising");
             using var pad = new Tablet(first, bonded: true);
@@ -38,7 +28,7 @@ public class SettingsTests
             saved = File.ReadAllText(Settings(first));
             Assert.Contains("\"WindowsKeys\": false", saved);
         }
-        using var again = Make();
+        using var again = new Agent();
         Directory.CreateDirectory(again.DataDir);
         File.WriteAllText(Settings(again), saved);
         again.Start("/autostart").WaitFor("[BLE] advertising");
@@ -50,7 +40,7 @@ public class SettingsTests
     [Fact]
     public void AgentLogKeepsWhatTheConsolePrints()
     {
-        using var agent = Make().Start("/autostart");
+        using var agent = new Agent().Start("/autostart");
         agent.WaitFor("[BLE] advertising");
         var log = Path.Combine(agent.DataDir, "agent.log");
         Until(() => File.Exists(log) && File.ReadAllText(log).Contains("[BLE] advertising"), agent);
@@ -60,7 +50,7 @@ public class SettingsTests
     [Fact]
     public void PhoneCannotSwitchTheTabletsMouseAndKeyboard()
     {
-        using var agent = Make().Start("/autostart");
+        using var agent = new Agent().Start("/autostart");
         agent.WaitFor("[BLE] advertising");
         using var pad = new Tablet(agent, bonded: true);
         using var phone = new Tablet(agent, "phone", "iPhone", bonded: true);
@@ -78,7 +68,7 @@ public class SettingsTests
     [Fact]
     public void InputTestLeavesTheUsersSettingsAlone()
     {
-        using var agent = Make(tools: true);
+        using var agent = new Agent();
         Directory.CreateDirectory(agent.DataDir);
         File.WriteAllText(Settings(agent), "{\"Language\":3}");
         agent.Start("--input-test").Wait();
@@ -91,14 +81,14 @@ public class SettingsTests
     public void ResetUndoesThePairingsAndSettings()
     {
         // 라디오로 짝을 맺고, 같은 자료 폴더에서 --reset 을 돌린다(떠 있어도 돈다).
-        using var agent = Make(tools: true).Start("/autostart");
+        using var agent = new Agent().Start("/autostart");
         agent.WaitFor("[BLE] advertising");
         using (var pad = new Tablet(agent)) Assert.Equal("ok", pad.PairAndHello());
         File.WriteAllText(Settings(agent), "{}");
         var token = Path.Combine(agent.DataDir, "shortcut-token.txt");
         Assert.True(File.Exists(token));
 
-        using var reset = Make(tools: true);
+        using var reset = new Agent();
         reset.Env["HOME"] = reset.Env["XDG_DATA_HOME"] = agent.Home;
         Assert.Equal(0, reset.Start("--reset").Wait());
         Assert.Contains("블루투스 페어링 지움: iPad", reset.Output);
@@ -113,7 +103,7 @@ public class SettingsTests
     public void PlainStartMovesIntoPlaceAndStartsThere()
     {
         // 처음 것은 옮기고 바로 끝나고, 옮겨 간 것이 출력 파이프를 이어 쥔다: Wait 하지 않고 그 줄을 기다린 뒤 끈다.
-        using var agent = Make(tools: true);
+        using var agent = new Agent();
         try
         {
             agent.Start();
@@ -126,7 +116,7 @@ public class SettingsTests
     [Fact]
     public void PlainStartThatCannotMoveSaysWhyAndRunsHere()
     {
-        using var agent = Make(tools: true);
+        using var agent = new Agent();
         File.WriteAllText(Path.Combine(agent.Home, "Programs"), "");   // 설치 자리를 만들 수 없다
         agent.Start().WaitFor("[setup] 설치 자리로 못 옮겨서 여기서 그대로 돈다: ");
         agent.WaitFor("[BLE] advertising");
@@ -135,7 +125,7 @@ public class SettingsTests
     [Fact]
     public void SetupInstallsAndUninstallKeepsSettings()
     {
-        using var agent = Make(tools: true);
+        using var agent = new Agent();
         var place = Path.Combine(agent.Home, "Programs", "Zenmebex");
         var run = Path.Combine(agent.Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
         Assert.Equal(0, agent.Start("--setup").Wait());
@@ -153,7 +143,7 @@ public class SettingsTests
     [Fact]
     public void SetupTestPasses()
     {
-        using var agent = Make();
+        using var agent = new Agent();
         Assert.Equal(0, agent.Start("--setup-test").Wait());
         Assert.Contains("setup: ok", agent.Output);
     }
@@ -161,7 +151,7 @@ public class SettingsTests
     [Fact]
     public void RelocateTestArrivesInThePlace()
     {
-        using var agent = Make();
+        using var agent = new Agent();
         Assert.Equal(0, agent.Start("--relocate-test").Wait());
         Assert.Contains("[relocate test] ok", agent.Output);
     }

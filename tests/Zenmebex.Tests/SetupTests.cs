@@ -6,15 +6,8 @@ using Xunit;
 /// 그 상태는 시험마다 새 폴더(ZENMEBEX_STANDIN_STATE)에 있다. 업데이트 서버는 stubs/update-server 의 대역.
 public class SetupTests : IDisposable
 {
-    static readonly string Stubs = FindStubs();
+    static readonly string Stubs = Agent.Stubs;
     readonly string _state = Path.Combine(Path.GetTempPath(), "zenmebex-standin-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-    static string FindStubs()
-    {
-        for (var dir = new DirectoryInfo(Path.GetDirectoryName(Agent.Exe)!); dir != null; dir = dir.Parent)
-            if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "tools"))) return Path.Combine(dir.FullName, "stubs");
-        throw new DirectoryNotFoundException("stubs/tools");
-    }
 
     public void Dispose()
     {
@@ -24,9 +17,8 @@ public class SetupTests : IDisposable
     Agent Prepared(string? feed = null)
     {
         var agent = new Agent();
-        agent.Env["PATH"] = Path.Combine(Stubs, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
         agent.Env["ZENMEBEX_STANDIN_STATE"] = _state;
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = feed ?? "http://127.0.0.1:9/feed.json";   // 아무도 안 받는 루프백
+        if (feed != null) agent.Env["ZENMEBEX_UPDATE_FEED"] = feed;
         return agent;
     }
 

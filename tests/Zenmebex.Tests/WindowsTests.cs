@@ -7,11 +7,6 @@ public class WindowsTests
     {
         var agent = new Agent();
         agent.Env["TMPDIR"] = agent.Home;   // 창 그림은 임시 폴더에 떨어진다
-        agent.Env["HOME"] = agent.Home;
-        agent.Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
-        // 윈도우 도구(pnputil, netsh…)의 자리에 설 것
-        agent.Env["PATH"] = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Agent.Exe)!, "../../../../../stubs/tools"))
-            + ":" + Environment.GetEnvironmentVariable("PATH");
         return agent;
     }
 
