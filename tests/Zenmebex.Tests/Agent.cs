@@ -99,7 +99,8 @@ sealed class Agent : IDisposable
 
     public void Dispose()
     {
-        try { if (_process is { HasExited: false }) _process.Kill(); } catch (InvalidOperationException) { }
+        // 다음 시험이 같은 포트(47823/47824)를 잡을 수 있게 끝날 때까지 기다린다.
+        try { if (_process is { HasExited: false }) { _process.Kill(); _process.WaitForExit(10000); } } catch (InvalidOperationException) { }
         _process?.Dispose();
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
