@@ -99,8 +99,20 @@ sealed class Agent : IDisposable
 
     public void Dispose()
     {
-        // 다음 시험이 같은 포트(47823/47824)를 잡을 수 있게 끝날 때까지 기다린다.
-        try { if (_process is { HasExited: false }) { _process.Kill(); _process.WaitForExit(10000); } } catch (InvalidOperationException) { }
+        // 에이전트가 스스로 켠 것(설치 자리의 복사본, 새 판, 언어를 바꿔 다시 켠 것)도 이 XDG_DATA_HOME 을 물려받는다.
+        // 모두 끝날 때까지 기다려야 다음 시험이 같은 포트(47823/47824)를 잡는다.
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
+            try
+            {
+                if (!File.ReadAllText(Path.Combine(dir, "environ")).Contains("XDG_DATA_HOME=" + Home + "\0")) continue;
+                using var started = Process.GetProcessById(pid);
+                started.Kill();
+                started.WaitForExit(10000);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+        }
         _process?.Dispose();
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }

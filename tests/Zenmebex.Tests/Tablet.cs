@@ -98,18 +98,19 @@ sealed class Tablet : IDisposable
     public bool PairingAsked(int seconds = 20) => _pairing.Wait(seconds * 1000);
 
     /// <summary>노트북 창에 뜬 번호(에이전트 출력의 ceremony 줄)를 읽어 passkey 로 보낸다.</summary>
-    public string AnswerPin(string? pin = null)
+    public string AnswerPin(string? pin = null, int from = 0)
     {
         if (!PairingAsked()) throw new TimeoutException("pairing 이 오지 않았다:\n" + _agent.Output);
-        pin ??= ShownPin();
+        pin ??= ShownPin(from);
         return Send("passkey " + pin);
     }
 
-    public string ShownPin()
+    /// <summary>출력의 from 번째 글자 뒤에 뜬 번호(앞 기기의 번호를 집지 않게).</summary>
+    public string ShownPin(int from = 0)
     {
         var until = DateTime.UtcNow.AddSeconds(10);
         Match m;
-        while (!(m = Regex.Match(_agent.Output, @"ceremony: DisplayPin, 번호 (\d{6})", RegexOptions.RightToLeft)).Success)
+        while (!(m = Regex.Match(_agent.Output.Substring(from), @"ceremony: DisplayPin, 번호 (\d{6})", RegexOptions.RightToLeft)).Success)
         {
             if (DateTime.UtcNow > until) throw new TimeoutException("번호가 나오지 않았다:\n" + _agent.Output);
             Thread.Sleep(100);
@@ -120,9 +121,10 @@ sealed class Tablet : IDisposable
     /// <summary>앱처럼 페어링을 청하고 번호로 답한 뒤 hello 로 들어간다. 마지막 hello 의 답을 돌려준다.</summary>
     public string PairAndHello(string name = "iPad", string kind = "pad")
     {
+        var from = _agent.Output.Length;
         var asked = SayHello(name, kind, pair: true);
         if (asked != "error 128") throw new Exception($"페어링 청에 {asked}:\n{_agent.Output}");
-        var answer = AnswerPin();
+        var answer = AnswerPin(from: from);
         if (answer != "ok") throw new Exception($"번호에 {answer}:\n{_agent.Output}");
         return SayHello(name, kind);
     }
