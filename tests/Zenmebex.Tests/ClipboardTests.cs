@@ -13,7 +13,6 @@ public class ClipboardTests
     [Fact]
     public void ClipboardTestPassesWhole()
     {
-        ChannelPortFree();
         var (code, output) = Agent.Run("--clipboard-test");
         Assert.True(code == 0, output);
         Assert.Contains("[clipboard] image channel: bad token, refused", output);
@@ -96,8 +95,7 @@ public class ClipboardTests
 
         public Run()
         {
-            ChannelPortFree();
-            Agent.Start("/autostart");
+                Agent.Start("/autostart");
             Tablet = new Tablet(Agent);
             Tablet.PairAndHello();
             Agent.WaitFor("[clipboard] image channel on TCP 47824");
@@ -117,13 +115,6 @@ public class ClipboardTests
         public void Dispose() { Tablet.Dispose(); Agent.Dispose(); }
     }
 
-    /// <summary>앞 시험에서 죽인 에이전트가 47824 를 놓을 때까지 기다린다(Kill 은 기다리지 않고 돌아온다).</summary>
-    static void ChannelPortFree()
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(100))
-            try { var probe = new TcpListener(IPAddress.Any, 47824); probe.Start(); probe.Stop(); return; }
-            catch (SocketException) when (DateTime.UtcNow < until) { }
-    }
 
     static void WaitMatch(Agent agent, string pattern)
     {
