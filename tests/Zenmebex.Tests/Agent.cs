@@ -84,7 +84,12 @@ sealed class Agent : IDisposable
         while (!Output.Contains(text))
         {
             if (DateTime.UtcNow > until || _process!.HasExited && !Output.Contains(text))
-                throw new TimeoutException($"'{text}' 가 나오지 않았다:\n{Output}");
+            {
+                // 시험이 아직 using 에 넣지 못한 에이전트도 남지 않게 끝낸다: 남으면 다음 시험의 포트를 막는다.
+                var output = Output;
+                Dispose();
+                throw new TimeoutException($"'{text}' 가 나오지 않았다:\n{output}");
+            }
             Thread.Sleep(100);
         }
     }
