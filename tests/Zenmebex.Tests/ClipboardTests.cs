@@ -95,7 +95,7 @@ public class ClipboardTests
 
         public Run()
         {
-                Agent.Start("/autostart");
+            Agent.Start("/autostart").WaitFor("[BLE] advertising service", 60);
             Tablet = new Tablet(Agent);
             Tablet.PairAndHello();
             Agent.WaitFor("[clipboard] image channel on TCP 47824");

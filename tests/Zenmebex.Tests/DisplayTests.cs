@@ -213,6 +213,7 @@ public class DisplayTests : IDisposable
         using var agent = Prepared().Start("/autostart");
         agent.WaitFor("[stream server] listening on port 47823", 60);
         agent.WaitFor("확장 화면 뗌");   // 켤 때 남은 가상 모니터를 뗀다
+        agent.WaitFor("[BLE] advertising service", 60);
         using var tablet = new Tablet(agent, bonded: true);
         Assert.Equal("ok", tablet.SayHello("iPad"));
         var address = Tablet.Text(tablet.Read(Tablet.Video)).Split(':');
