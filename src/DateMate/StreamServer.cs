@@ -21,7 +21,6 @@ internal static class StreamServer
     public static async Task RunAsync(int port, int seconds)
     {
         var listener = new TcpListener(IPAddress.Any, port);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);   // 리눅스: 끊긴 연결의 TIME_WAIT 가 남아도 다시 켜면 바로 연다
         listener.Start();
         Console.WriteLine($"[stream server] listening on port {port}, waiting for a client...");
         TcpClient client;
@@ -76,7 +75,6 @@ internal static class StreamServer
     public static async Task RunForeverAsync(int port)
     {
         var listener = new TcpListener(IPAddress.Any, port);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);   // 리눅스: 끊긴 연결의 TIME_WAIT 가 남아도 다시 켜면 바로 연다
         listener.Start();
         Console.WriteLine($"[stream server] listening on port {port}");
         for (;;)

@@ -24,7 +24,6 @@ internal static class ClipboardImageChannel
     public static void Start()
     {
         var listener = new TcpListener(IPAddress.Any, Port);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);   // 리눅스: 끊긴 연결의 TIME_WAIT 가 남아도 다시 켜면 바로 연다
         listener.Start();
         Console.WriteLine($"[clipboard] image channel on TCP {Port}");
         _ = Task.Run(async () =>

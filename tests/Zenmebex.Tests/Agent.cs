@@ -102,22 +102,28 @@ sealed class Agent : IDisposable
         return (code, agent.Output);
     }
 
-    public void Dispose()
+    [System.Runtime.InteropServices.DllImport("libc")] static extern int kill(int pid, int signal);
+
+    /// <summary>이 에이전트가 켠 프로세스들: 에이전트가 스스로 켠 것(설치 자리의 복사본, 새 판, 언어를 바꿔 다시 켠 것,
+    /// ffmpeg)도 이 XDG_DATA_HOME 을 물려받는다. 끝난 것(좀비)은 environ 이 비어 빠진다.</summary>
+    List<int> Started()
     {
-        // 에이전트가 스스로 켠 것(설치 자리의 복사본, 새 판, 언어를 바꿔 다시 켠 것)도 이 XDG_DATA_HOME 을 물려받는다.
-        // 모두 끝날 때까지 기다려야 다음 시험이 같은 포트(47823/47824)를 잡는다.
+        var found = new List<int>();
         foreach (var dir in Directory.GetDirectories("/proc"))
-        {
-            if (!int.TryParse(Path.GetFileName(dir), out var pid)) continue;
             try
             {
-                if (!File.ReadAllText(Path.Combine(dir, "environ")).Contains("XDG_DATA_HOME=" + Home + "\0")) continue;
-                using var started = Process.GetProcessById(pid);
-                started.Kill();
-                started.WaitForExit(10000);
+                if (int.TryParse(Path.GetFileName(dir), out var pid) && File.ReadAllText(Path.Combine(dir, "environ")).Contains("XDG_DATA_HOME=" + Home + "\0"))
+                    found.Add(pid);
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
-        }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        return found;
+    }
+
+    public void Dispose()
+    {
+        // 모두 끝날 때까지 기다려야 다음 시험이 같은 포트(47823/47824)를 잡는다. Mono 의 Process.Kill 은 제 자식이 아니면 못 죽인다.
+        foreach (var pid in Started()) kill(pid, 9);
+        for (var until = DateTime.UtcNow.AddSeconds(10); Started().Count > 0 && DateTime.UtcNow < until;) Thread.Sleep(50);
         _process?.Dispose();
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
