@@ -841,7 +841,8 @@ internal class Program
         try
         {
             using var route = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            route.Connect(peer ?? "8.8.8.8", 65530);   // UDP라 패킷은 나가지 않고 경로만 고른다
+            // UDP라 패킷은 나가지 않고 경로만 고른다. ZENMEBEX_ROUTE_PROBE 가 있으면 바깥 대신 그 주소로 고른다(시험·대역 실행).
+            route.Connect(peer ?? Environment.GetEnvironmentVariable("ZENMEBEX_ROUTE_PROBE") ?? "8.8.8.8", 65530);
             var address = (route.LocalEndPoint as IPEndPoint)?.Address.ToString();
             return address is null or "0.0.0.0" || address.StartsWith("169.254.") ? null : address;
         }

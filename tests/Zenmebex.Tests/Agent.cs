@@ -31,9 +31,10 @@ sealed class Agent : IDisposable
     public Agent()
     {
         Directory.CreateDirectory(Home);
-        // 윈도우라면 늘 있는 도구(pnputil, netsh)는 대역이 받고, 업데이트 피드는 아무도 안 받는 루프백이다: 진짜 서버는 부르지 않는다.
+        // 윈도우라면 늘 있는 도구(pnputil, netsh)는 대역이 받고, 업데이트 피드와 경로를 고를 주소는 루프백이다: 바깥 주소는 부르지 않는다.
         Env["PATH"] = Path.Combine(Stubs, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
         Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
+        Env["ZENMEBEX_ROUTE_PROBE"] = "127.0.0.1";
         Env["HOME"] = Home;
     }
 
