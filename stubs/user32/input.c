@@ -10,6 +10,8 @@
  * X gives no key stream without a grab: keys reach the hooks only while moves are swallowed.
  * ShowCursor hides the cursor with XFixes. SetCursorPos is not seen by the hooks (as on Windows).
  * RegisterRawInputDevices fails: there is no touchpad here. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <errno.h>
 #include <poll.h>
 #include <pthread.h>
@@ -200,6 +202,14 @@ static void *watch(void *unused)
         poll(&fd, 1, 5);
     }
     return unused;
+}
+
+/* Mono 는 끝날 때 P/Invoke 라이브러리를 dlclose 한다. 이 .so 는 내려가지 않게 붙든다(RTLD_NODELETE): 여기와
+ * clipboard.c 의 지켜보는 스레드는 떼어 둔 채 끝까지 돌아서, 코드가 내려가면 SIGSEGV 로 죽는다. Windows 의 user32 도 안 내려간다. */
+__attribute__((constructor)) static void pin(void)
+{
+    Dl_info self;
+    if (dladdr((void *)pin, &self) && self.dli_fname) dlopen(self.dli_fname, RTLD_NOW | RTLD_NOLOAD | RTLD_NODELETE);
 }
 
 static void start(void)
