@@ -48,7 +48,7 @@ internal static class Look
     /// <summary>The column every screen lays its content in.</summary>
     public static int Width => Unit * 21;
 
-    public static WinForms.Label Text(string text, Drawing.Font font = null, Drawing.Color? color = null) => new()
+    public static WinForms.Label Text(string text, Drawing.Font font = null, Drawing.Color? color = null) => new WrapLabel()
     {
         Text = text,
         Font = font ?? Body,
@@ -57,6 +57,17 @@ internal static class Look
         BackColor = Drawing.Color.Transparent,
         Margin = WinForms.Padding.Empty
     };
+
+    /// <summary>A label that wraps at its MaximumSize width on Mono too.</summary>
+    /// <remarks>
+    /// Mono sizes an AutoSize label by PreferredSize, asked with width 0; 0 is below MaximumSize, so the text
+    /// is measured unbounded on one line and cut. Windows reads 0 as unbounded and clamps it to MaximumSize.
+    /// </remarks>
+    private sealed class WrapLabel : WinForms.Label
+    {
+        public override Drawing.Size GetPreferredSize(Drawing.Size proposed) => base.GetPreferredSize(
+            proposed.Width == 0 && MaximumSize.Width > 0 ? new Drawing.Size(MaximumSize.Width, proposed.Height) : proposed);
+    }
 
     /// <summary>Caption: the Small type, in Muted. The one style for secondary text everywhere.</summary>
     public static WinForms.Label Caption(string text) => new()
