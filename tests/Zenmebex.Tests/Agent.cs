@@ -123,8 +123,9 @@ sealed class Agent : IDisposable
     public void Dispose()
     {
         // 모두 끝날 때까지 기다려야 다음 시험이 같은 포트(47823/47824)를 잡는다. Mono 의 Process.Kill 은 제 자식이 아니면 못 죽인다.
-        foreach (var pid in Started()) kill(pid, 9);
-        for (var until = DateTime.UtcNow.AddSeconds(10); Started().Count > 0 && DateTime.UtcNow < until;) Thread.Sleep(50);
+        // 죽이는 사이에 막 갈라져 나온 자식(exec 전이라 포트를 쥔다)도 있으니, 훑을 때마다 보이는 것을 모두 죽인다.
+        for (List<int> left; (left = Started()).Count > 0; Thread.Sleep(50))
+            foreach (var pid in left) kill(pid, 9);
         _process?.Dispose();
         try { Directory.Delete(Home, true); } catch (IOException) { }
     }
