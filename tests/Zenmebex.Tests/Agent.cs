@@ -36,6 +36,7 @@ sealed class Agent : IDisposable
         Env["ZENMEBEX_UPDATE_FEED"] = "http://127.0.0.1:9/feed.json";
         Env["ZENMEBEX_ROUTE_PROBE"] = "127.0.0.1";
         Env["HOME"] = Home;
+        Env["XDG_RUNTIME_DIR"] = Home;   // 세션(이름 붙은 Mutex·이벤트)도 시험마다 따로
     }
 
     /// <summary>LocalApplicationData/Zenmebex (Mono 에서는 XDG_DATA_HOME/Zenmebex).</summary>

@@ -123,6 +123,27 @@ public class SettingsTests
     }
 
     [Fact]
+    public void SecondStartShowsTheRunningCopyAndEnds()
+    {
+        using var agent = new Agent().Start("/autostart");   // 트레이에 숨어 돈다
+        agent.WaitFor("[cross] 포인터를 지켜본다", 60);
+        Assert.Empty(MainWindows());
+        Assert.Equal(0, agent.Start().Wait());   // 같은 세션의 보통 시작
+        Assert.Contains("[startup] Zenmebex is already running — asking it to show its window.", agent.Output);
+        Assert.False(Directory.Exists(Path.Combine(agent.Home, "Programs")), "떠 있는데 설치 자리로 옮겼다");
+        Until(() => MainWindows().Length > 0, agent);
+        using var pad = new Tablet(agent);   // 떠 있던 것이 그대로 라디오를 맡는다
+        Assert.Equal("ok " + Tablet.Hex("zenmebex"), pad.Read(Tablet.NameTag));
+    }
+
+    /// 보이는 주 창("Zenmebex — 상태"). xdotool 의 정규식은 — 를 못 맞춰서 빈칸 없는 낱말로 본다.
+    static string MainWindows()
+    {
+        using var search = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^Zenmebex [^ ]+ \"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        return search.StandardOutput.ReadToEnd().Trim();
+    }
+
+    [Fact]
     public void SetupInstallsAndUninstallKeepsSettings()
     {
         using var agent = new Agent();
