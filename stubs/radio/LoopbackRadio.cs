@@ -183,7 +183,7 @@ static class LoopbackRadio
     {
         public readonly string Id, Kind, Name;
         public readonly GattSession Session;
-        public volatile ushort Interval = DefaultInterval;
+        volatile ushort _interval = DefaultInterval;
         readonly StreamWriter _out;
         volatile bool _gone;
         string? _pin;
@@ -196,6 +196,18 @@ static class LoopbackRadio
             Name = name;
             _out = output;
             Session = new GattSession(this);
+        }
+
+        /// <summary>링크가 도는 간격(1.25ms 단위). 바뀌면 라디오가 알린다.</summary>
+        public ushort Interval
+        {
+            get => _interval;
+            set
+            {
+                if (_interval == value) return;
+                _interval = value;
+                Console.WriteLine($"[radio] {Name}: 연결 간격 {value * 1.25:F2}ms");
+            }
         }
 
         /// <summary>한 줄 보낸다. 링크가 끊겼으면 false.</summary>

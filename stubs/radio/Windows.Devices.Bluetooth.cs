@@ -52,7 +52,7 @@ namespace Windows.Devices.Bluetooth
         BluetoothLEPreferredConnectionParameters(ushort min) => MinConnectionInterval = min;
         public ushort MinConnectionInterval { get; }
         public static BluetoothLEPreferredConnectionParameters ThroughputOptimized { get; } = new(6);
-        public static BluetoothLEPreferredConnectionParameters PowerOptimized { get; } = new(72);
+        public static BluetoothLEPreferredConnectionParameters PowerOptimized { get; } = new(96);   // 120ms: 폰이 천천히 돈다
     }
 
     public enum BluetoothLEPreferredConnectionParametersRequestStatus { Unspecified = 0, Success = 1, DeviceNotAvailable = 2, AccessDenied = 3 }

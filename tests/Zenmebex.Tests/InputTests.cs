@@ -72,6 +72,43 @@ public class InputTests
         bool PointerCrossing() => agent.Output.Contains("[cross] 아이패드로 넘어갔다");
     }
 
+    [Fact]
+    public void RadioPaceSlowsThePhoneAndHurriesTheMouseWhileThePointerIsOnTheTablet()
+    {
+        using var agent = new Agent();
+        agent.Start("/autostart");
+        agent.WaitFor("[cross] 포인터를 지켜본다", 60);
+        using var phone = new Tablet(agent, "phone", "iPhone");
+        agent.WaitFor("[pace] iPhone: 폰 — 천천히 돌아 달라고 부탁했다(Success)");
+        agent.WaitFor("[radio] iPhone: 연결 간격 120.00ms");
+        using var mouse = new Tablet(agent, "mouse", "Mouse");
+        using var tablet = CrossToTheTablet(agent);
+        Assert.Equal("ok", tablet.Send("subscribe " + Tablet.Nudge));   // 앱이 붙어 있다
+        Xdotool("mousemove_relative -- 40 0");
+        agent.WaitFor("[pace] Mouse: 박자 30.00ms — 아이패드와 맞춰 달라고 부탁했다(Success)");
+        agent.WaitFor("[radio] Mouse: 연결 간격 7.50ms");
+        Xdotool("mousemove_relative -- -200 0");
+        agent.WaitFor("[cross] 노트북으로 돌아왔다");
+        agent.WaitFor("[pace] 박자 부탁을 놓는다 — 블루투스 마우스로 아이패드를 쓰지 않는다");
+        agent.WaitFor("[radio] Mouse: 연결 간격 30.00ms");
+        Assert.DoesNotContain("[radio] iPhone: 연결 간격 30.00ms", agent.Output);   // 폰은 느린 박자 그대로
+    }
+
+    /// 아이패드를 짝지어 앱을 열고 마우스를 구독한 뒤, 포인터를 오른쪽 끝 너머로 민다.
+    static Tablet CrossToTheTablet(Agent agent)
+    {
+        var tablet = new Tablet(agent);
+        Assert.Equal("ok", tablet.PairAndHello());
+        agent.WaitFor("[hid] 다시 세웠다");
+        Subscribe(tablet, new HashSet<string>());
+        Assert.Equal("ok", tablet.Write(Tablet.Awake, "\u0001"));
+        var width = int.Parse(Xdotool("getdisplaygeometry").Split(' ')[0]);
+        Xdotool("mousemove 100 500");
+        Xdotool($"mousemove {width - 1} 500");
+        agent.WaitFor("[cross] 아이패드로 넘어갔다");
+        return tablet;
+    }
+
     /// 아이패드처럼 HID 보고 칸을 모두 구독한다(마우스 4바이트, 키보드 8바이트, 화면 키보드 키 1바이트).
     static void Subscribe(Tablet tablet, HashSet<string> done)
     {
