@@ -153,6 +153,7 @@ internal class Program
         else if (args.Contains("--input-test"))
         {
             PointerCrossing.SelfTest();
+            TouchpadFingers.SelfTest();
             KeyboardSharing.SelfTest();
             Sharing.SelfTest();
             HidPeripheral.GateSelfTest();

@@ -1,7 +1,6 @@
 /* Stand-in for user32.dll (Windows): low-level mouse and keyboard hooks, the thread's message loop and the cursor,
  * for Mono on Linux/X11. Functions: SetWindowsHookExW, CallNextHookEx, UnhookWindowsHookEx, GetMessageW,
- * PostMessageW, DispatchMessageW, CreateWindowExW, DestroyWindow, SetCursorPos, ShowCursor,
- * RegisterRawInputDevices.
+ * PostMessageW, DispatchMessageW, CreateWindowExW, DestroyWindow, SetCursorPos, ShowCursor.
  * Windows calls a WH_MOUSE_LL / WH_KEYBOARD_LL hook on the thread that installed it, inside that thread's GetMessage,
  * and a nonzero answer swallows the input. Here a watcher thread reads the X pointer (XQueryPointer) and hands each
  * change to GetMessageW on the installing thread, waiting for the answer as Windows does (at most a second).
@@ -9,7 +8,7 @@
  * grabbed, so the desktop's programs get neither, and the grab's button, wheel and key events go to the hooks.
  * X gives no key stream without a grab: keys reach the hooks only while moves are swallowed.
  * ShowCursor hides the cursor with XFixes. SetCursorPos is not seen by the hooks (as on Windows).
- * RegisterRawInputDevices fails: there is no touchpad here. */
+ * The touchpad's raw input (WM_INPUT, posted here) is touchpad.c. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
@@ -341,10 +340,4 @@ int ShowCursor(int show)
     int count = shown;
     pthread_mutex_unlock(&gate);
     return count;
-}
-
-int RegisterRawInputDevices(const void *devices, uint32_t count, uint32_t size)
-{
-    errno = 1167; /* ERROR_DEVICE_NOT_CONNECTED: 터치패드가 없다 */
-    return 0;
 }

@@ -13,6 +13,7 @@ sealed class Agent : IDisposable
 
     public readonly string Home = Path.Combine(Path.GetTempPath(), "zenmebex-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     public readonly int RadioPort = Interlocked.Add(ref s_port, 2);
+    public int TouchpadPort => RadioPort + 1;
     public readonly Dictionary<string, string> Env = new();
     readonly StringBuilder _output = new();
     Process? _process;
@@ -57,6 +58,7 @@ sealed class Agent : IDisposable
         info.EnvironmentVariables["XDG_DATA_HOME"] = Home;
         info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, "config");
         info.EnvironmentVariables["ZENMEBEX_RADIO_PORT"] = RadioPort.ToString();
+        info.EnvironmentVariables["ZENMEBEX_TOUCHPAD_PORT"] = TouchpadPort.ToString();
         foreach (var pair in Env) info.EnvironmentVariables[pair.Key] = pair.Value;
         _process = new Process { StartInfo = info };
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };

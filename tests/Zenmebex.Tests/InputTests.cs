@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using Xunit;
 
 /// 노트북 마우스·키보드를 아이패드로: 화면 끝을 넘어가고(xdotool), 라디오 쪽 아이패드가 HID 보고를 받고, 되밀면 돌아온다.
@@ -12,6 +13,7 @@ public class InputTests
         var (code, output) = Agent.Run("--input-test");
         Assert.True(code == 0, output);
         Assert.Contains("cross: ok", output);
+        Assert.Contains("touchpad lift: ok", output);
         Assert.Contains("keys: ok", output);
         Assert.Contains("ghost: ok", output);
     }
@@ -93,6 +95,47 @@ public class InputTests
         agent.WaitFor("[radio] Mouse: 연결 간격 30.00ms");
         Assert.DoesNotContain("[radio] iPhone: 연결 간격 30.00ms", agent.Output);   // 폰은 느린 박자 그대로
     }
+
+    // 두 손가락으로 휠을 돌리다 움직이며 떼면 아이패드 휠이 조금 더 돌다 멎는다. 멈췄다 떼면 그대로 멎는다.
+    [Fact]
+    public void TwoFingerScrollLiftedWhileMovingGlidesOnTheTablet()
+    {
+        using var agent = new Agent();
+        agent.Start("/autostart");
+        agent.WaitFor("[touchpad] 터치패드 손가락을 받는다", 60);
+        using var tablet = CrossToTheTablet(agent);
+        using var pad = new TcpClient("127.0.0.1", agent.TouchpadPort);
+        var fingers = new StreamWriter(pad.GetStream()) { AutoFlush = true, NewLine = "\n" };
+
+        var glide = Scroll(tablet, fingers, 1, stopFirst: false);
+        Assert.True(glide.Count > 0, "떼고 나서 휠이 돌지 않았다:\n" + agent.Output);
+        Assert.All(glide, wheel => Assert.True(wheel < 0, $"휠과 거꾸로 미끄러졌다({wheel})"));
+        Assert.Null(tablet.WaitNotify(IsWheel, 1));   // 스스로 멎었다
+
+        Assert.Empty(Scroll(tablet, fingers, 3, stopFirst: true));
+    }
+
+    /// 손가락 id, id+1 로 닿아 휠을 아래로 세 칸 돌리고, 아래로 쓸다(stopFirst 면 멈췄다가) 뗀다. 뗀 뒤 아이패드가 받은 휠 값들.
+    static List<int> Scroll(Tablet tablet, StreamWriter fingers, int id, bool stopFirst)
+    {
+        void Frame(int y) { fingers.WriteLine($"frame {id},400,{y},1 {id + 1},600,{y},1"); Thread.Sleep(8); }
+        Frame(1000);
+        Thread.Sleep(200);
+        for (int i = 0; i < 3; i++)
+        {
+            Xdotool("click 5");
+            Assert.NotNull(tablet.WaitNotify(IsWheel));
+        }
+        for (int y = 1000; y <= 1400; y += 16) Frame(y);
+        for (int i = 0; stopFirst && i < 15; i++) Frame(1400);
+        fingers.WriteLine("frame");
+        var wheels = new List<int>();
+        for (string? line; (line = tablet.WaitNotify(IsWheel, 2)) != null;) wheels.Add((sbyte)Convert.ToByte(line.Substring(line.Length - 2), 16));
+        return wheels;
+    }
+
+    /// 마우스 보고(단추·x·y·휠 4바이트) 가운데 휠이 돈 것.
+    static bool IsWheel(string line) => line.Split(' ')[2] is { Length: 8 } report && !report.EndsWith("00");
 
     /// 아이패드를 짝지어 앱을 열고 마우스를 구독한 뒤, 포인터를 오른쪽 끝 너머로 민다.
     static Tablet CrossToTheTablet(Agent agent)
