@@ -142,8 +142,9 @@ static int listen_fingers(void)
     const char *port = getenv("ZENMEBEX_TOUCHPAD_PORT");
     struct sockaddr_in at = { .sin_family = AF_INET, .sin_port = htons(port ? (uint16_t)atoi(port) : 47821),
                               .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
-    int listener = socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0);
-    if (listener < 0 || bind(listener, (struct sockaddr *)&at, sizeof at) != 0 || listen(listener, 4) != 0)
+    int listener = socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0), reuse = 1;   /* over a TIME_WAIT a closed pad left */
+    if (listener < 0 || setsockopt(listener, SOL_SOCKET, SO_REUSEADDR, &reuse, sizeof reuse) != 0
+        || bind(listener, (struct sockaddr *)&at, sizeof at) != 0 || listen(listener, 4) != 0)
     {
         fprintf(stderr, "[touchpad stand-in] 127.0.0.1:%u: %s\n", ntohs(at.sin_port), strerror(errno));
         if (listener >= 0) close(listener);
