@@ -240,7 +240,8 @@ internal sealed class SettingsWindow : Form
             {
                 if (!task.IsCompletedSuccessfully || IsDisposed) return;
                 bool any = task.Result.Count > 0;
-                BeginInvoke(() => _forget.Visible = any);
+                // 다음 Tick 의 before 는 이미 바뀐 값을 보므로, 바뀌면 여기서 크기를 맞춘다.
+                BeginInvoke(() => { if (_forget.Visible != any) { _forget.Visible = any; Fit(); } });
             });
         }
         // 바뀐 설정은 여기서 저장한다.
