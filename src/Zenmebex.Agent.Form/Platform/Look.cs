@@ -70,7 +70,7 @@ internal static class Look
     }
 
     /// <summary>Caption: the Small type, in Muted. The one style for secondary text everywhere.</summary>
-    public static WinForms.Label Caption(string text) => new()
+    public static WinForms.Label Caption(string text) => new WrapLabel()
     {
         Text = text,
         Font = Small,
@@ -370,6 +370,10 @@ internal sealed class Segments : WinForms.Control
         base.OnMouseUp(e);
         Pick(System.Math.Clamp(e.X * _items.Length / System.Math.Max(1, Width), 0, _items.Length - 1));
     }
+
+    // Left and Right pick a segment; otherwise the form takes them to move the focus.
+    protected override bool IsInputKey(WinForms.Keys keyData) =>
+        keyData is WinForms.Keys.Left or WinForms.Keys.Right || base.IsInputKey(keyData);
 
     protected override void OnKeyDown(WinForms.KeyEventArgs e)
     {
