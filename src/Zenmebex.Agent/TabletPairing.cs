@@ -13,6 +13,7 @@ internal static class TabletPairing
     public static volatile string? Passkey;
     public static volatile string Status = L.T("아이패드에서 설정 > Bluetooth 화면을 열어 두고 [아이패드 찾기]를 누르세요", "On your iPad, open Settings > Bluetooth, then click [Find iPad]", "iPadで 設定 > Bluetooth を開いたまま、[iPadを探す]をクリックしてください");
     private static bool _pairing;
+    private static int _scans;   // one per Start: an earlier scan's minute must not end a later scan
 
     public static IReadOnlyList<(string Id, string Name)> Found
     {
@@ -33,9 +34,10 @@ internal static class TabletPairing
     {
         if (Scanning) return;
         Status = L.T("아이패드를 찾는 중 — 설정 > Bluetooth 화면을 열어 두세요", "Looking for your iPad — keep Settings > Bluetooth open on it", "iPadを探しています — iPadで 設定 > Bluetooth を開いたままにしてください");
+        int scan = Interlocked.Increment(ref _scans);
         _ = Task.Delay(60_000).ContinueWith(_ =>
         {
-            if (!Scanning) return;
+            if (scan != _scans || !Scanning) return;
             Stop();
             Status = L.T("찾지 못했어요. 아이패드에서 설정 > Bluetooth 화면을 연 채로 다시 눌러 보세요", "Couldn't find it. Keep Settings > Bluetooth open on your iPad and try again", "見つかりませんでした。iPadで 設定 > Bluetooth を開いたまま、もう一度クリックしてください");
         });
@@ -192,14 +194,15 @@ internal static class TabletPairing
                 catch (Exception x) { Console.WriteLine($"[pair] 짝을 못 지웠다: {x.Message}"); }
                 landed = false;
             }
+            // Landed while the manual scan is up: remove it now — its one minute
+            // expiring here would print the reach hint over a working link.
+            // First, as Stop() puts the scan prompt back in Status.
+            if (landed) Stop();
             Status = landed
                 ? L.T("연결됐어요. 마우스를 화면 끝으로 밀어 보세요", "Connected. Push the mouse past the edge of the screen", "接続しました。マウスを画面の端まで動かしてください")
                 : !unprotected
                     ? L.T($"페어링 실패: {result.Status}", $"Pairing failed: {result.Status}", $"ペアリングに失敗しました: {result.Status}")
                     : L.T("아이패드와 짝이 제대로 맺어지지 않았어요. 아이패드를 껐다 켠 뒤 다시 연결해 주세요.", "Pairing with your iPad didn't complete properly. Restart your iPad, then connect again.", "iPadとのペアリングが正しく完了しませんでした。iPadを再起動してから、もう一度接続してください。");
-            // Landed while the manual scan is up: remove it now — its one minute
-            // expiring here would print the reach hint over a working link.
-            if (landed) Stop();
             return landed;
         }
         catch (Exception x)

@@ -154,25 +154,40 @@ public class RadioTests
         using var pad = new Tablet(agent, name: "Kim's iPad");
         Click("^Settings$");
         Click("^Find$");
+        var firstScan = DateTime.UtcNow;
         agent.WaitFor("[pair] scanning for tablets");
         for (int i = 0; !pad.PairingAsked(1); i++)   // 찾은 목록이 채워지면 [Connect] 가 건다
             if (i < 10) Click("^Connect$"); else throw new TimeoutException(agent.Output);
         Assert.Equal("ok", pad.Send("passkey " + pad.ShownPin()));
         agent.WaitFor("Kim's iPad: Paired");
+        Assert.True(Window("^Connected\\. Push the mouse") != null, "연결됐다는 말이 찾기 안내에 덮였다:\n" + agent.Output);
         Click("^Remove iPad pairing$");
         agent.WaitFor("[pair] unpair Kim's iPad: Unpaired");
+
+        // 1분 안에 다시 찾으면, 앞의 찾기가 건 1분이 다시 찾기를 끄지 않는다.
+        Click("^Find$");
+        Thread.Sleep(firstScan.AddSeconds(63) - DateTime.UtcNow);
+        Assert.True(Window("^Stop$", 1) != null, "다시 찾기가 앞의 찾기의 1분에 꺼졌다:\n" + agent.Output);
     }
 
-    /// <summary>Mono 는 컨트롤마다 글자를 이름으로 단 X 창을 둔다: 보이는 것을 찾아 누른다.</summary>
-    static void Click(string name)
+    /// <summary>Mono 는 컨트롤마다 글자를 이름으로 단 X 창을 둔다: 보이는 것을 찾는다(seconds 초 안에 없으면 null).</summary>
+    static string? Window(string name, int seconds = 15)
     {
-        for (var until = DateTime.UtcNow.AddSeconds(15); ; Thread.Sleep(200))
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); ; Thread.Sleep(200))
         {
             using var search = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", $"search --onlyvisible --name \"{name}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
             var id = search.StandardOutput.ReadToEnd().Split('\n')[0].Trim();
             search.WaitForExit();
-            if (id.Length > 0) { System.Diagnostics.Process.Start("xdotool", $"mousemove --window {id} 5 5 click 1")!.WaitForExit(); Thread.Sleep(500); return; }
-            if (DateTime.UtcNow > until) throw new TimeoutException(name + " 이(가) 보이지 않는다");
+            if (id.Length > 0) return id;
+            if (DateTime.UtcNow > until) return null;
         }
+    }
+
+    /// <summary>보이는 것을 찾아 누른다.</summary>
+    static void Click(string name)
+    {
+        var id = Window(name) ?? throw new TimeoutException(name + " 이(가) 보이지 않는다");
+        System.Diagnostics.Process.Start("xdotool", $"mousemove --window {id} 5 5 click 1")!.WaitForExit();
+        Thread.Sleep(500);
     }
 }
