@@ -239,7 +239,7 @@ static class HidPeripheral
             var deferral = args.GetDeferral();
             var request = await args.GetRequestAsync();
             Console.WriteLine($"[hid] tablet is reading the report map ({what}, offset {request.Offset})");
-            request.RespondWithValue(Buffer(map));
+            request.RespondWithValue(Buffer(map[(int)request.Offset..]));   // a long map is read in pieces from the offset
             deferral.Complete();
         };
 

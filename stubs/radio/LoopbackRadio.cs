@@ -1,7 +1,7 @@
 // 블루투스 라디오 자리에 선다(Windows 의 블루투스 스택과 근처의 기기들). 위의 Windows.Devices.* 자리들이 이것을 쓴다.
 // 127.0.0.1:ZENMEBEX_RADIO_PORT(없으면 47820)에서 처음 라디오를 부른 때부터 기다린다. TCP 연결 하나가 근처 기기 하나다.
 //   첫 줄: device <id> <pad|phone|mouse> <이름…>   (id 는 기기의 블루투스 주소)
-//   list · read <uuid|핸들> · write <uuid|핸들> <hex> · send <uuid|핸들> <hex> · subscribe/unsubscribe <uuid|핸들> · passkey <숫자>
+//   list · read <uuid|핸들> [오프셋] · write <uuid|핸들> <hex> · send <uuid|핸들> <hex> · subscribe/unsubscribe <uuid|핸들> · passkey <숫자>
 //   한 줄에 한 답(list 는 end 까지), 알림은 아무 때나 `notify <핸들> <hex>`, 노트북이 페어링을 걸면 `pairing`.
 // 본딩은 LocalApplicationData/zenmebex-radio/bonds.txt 에 남아 다음 실행도 본다.
 using System.Net;
@@ -326,7 +326,7 @@ static class LoopbackRadio
         {
             case "read":
                 if (!props.HasFlag(GattCharacteristicProperties.Read)) return "error 2";   // Read Not Permitted
-                var read = c.ReadAsync(peer.Session).Result;
+                var read = c.ReadAsync(peer.Session, words.Length > 2 ? uint.Parse(words[2]) : 0).Result;
                 return read.Error is { } readError ? $"error {readError}" : $"ok {Hex(read.Value!)}";
             case "write" or "send":
                 bool withResponse = words[0] == "write";

@@ -197,10 +197,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         }
 
         /// <summary>기기의 읽기를 처리기에 넘기고, 미루기가 끝나면 응답을 준다(정적 값은 라디오가 바로 답한다).</summary>
-        internal Task<(byte[]? Value, byte? Error)> ReadAsync(GattSession session)
+        internal Task<(byte[]? Value, byte? Error)> ReadAsync(GattSession session, uint offset)
         {
-            if (StaticValue != null) return Task.FromResult<(byte[]?, byte?)>((ByteBuffer.Bytes(StaticValue), null));
-            var request = new GattReadRequest();
+            if (StaticValue != null) return Task.FromResult<(byte[]?, byte?)>((ByteBuffer.Bytes(StaticValue).Skip((int)offset).ToArray(), null));
+            var request = new GattReadRequest(offset);
             var args = new GattReadRequestedEventArgs(session, request);
             ReadRequested?.Invoke(this, args);
             return args.AnsweredAsync(request);
@@ -223,8 +223,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattReadRequest : GattRequestBase
     {
-        internal GattReadRequest() { }
-        public uint Offset => 0;
+        internal GattReadRequest(uint offset) { Offset = offset; }
+        /// <summary>긴 값을 여러 번에 나눠 읽을 때(Read Blob) 이번에 읽기 시작하는 자리.</summary>
+        public uint Offset { get; }
         /// <summary>기기가 한 번에 받을 수 있는 최대 길이(속성 값의 최대 512바이트).</summary>
         public uint Length => 512;
         public void RespondWithValue(IBuffer value) => Answer = (ByteBuffer.Bytes(value), null);

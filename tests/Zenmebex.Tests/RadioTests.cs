@@ -137,7 +137,9 @@ public class RadioTests
         using var agent = new Agent().Start("--hid-test", "--demo");
         agent.WaitFor("[hid] holding");
         using var pad = new Tablet(agent);
-        Assert.StartsWith("ok 05010902a101", pad.Read(ReportMap));
+        var map = pad.Read(ReportMap);
+        Assert.StartsWith("ok 05010902a101", map);
+        Assert.Equal("ok " + map.Substring(3 + 2 * 22), pad.Read(ReportMap + " 22"));   // 긴 맵은 오프셋부터 나눠 읽는다
         Assert.Equal("ok", pad.Send("subscribe " + Report));
         Assert.NotNull(pad.WaitNotify(n => n.EndsWith(" 00060000")));
         Assert.NotNull(pad.WaitNotify(n => n.EndsWith(" 00000600")));
