@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Reflection;
 
 /// 확장 화면 드라이버(가상 모니터)와 방화벽 규칙을 깔고 지운다. 윈도우 도구를 이름으로 부른다:
 /// 드라이버는 pnputil, 방화벽은 netsh advfirewall. 둘 다 관리자 권한이 있어야 해서, 떠 있는 듀모니는
@@ -15,7 +14,7 @@ internal static class DriverInstall
     public const string Rule = "Zenmebex";
     public const string Ports = "47823,47824";
 
-    private static readonly string Exe = Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location;
+    private static readonly string Exe = Setup.Exe;
 
     /// 창 사진을 찍을 때 보일 문제 글. 있으면 Trouble() 이 실제 상태 대신 이것을 준다.
     public static string? Pretend;

@@ -20,7 +20,7 @@ internal static class SelfUpdate
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
     /// 지금 도는 실행 파일. 받아 둔 판과 비킨 옛 판은 그 옆에 둔다.
-    internal static string Exe = Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location;
+    internal static string Exe = Setup.Exe;
     private static string Staged => Path.Combine(Path.GetDirectoryName(Exe)!, "Zenmebex.new.exe");
     private static string Old => Path.Combine(Path.GetDirectoryName(Exe)!, "Zenmebex.old.exe");
 

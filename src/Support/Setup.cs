@@ -16,7 +16,10 @@ internal static class Setup
     public static readonly string Place = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Zenmebex");
 
-    static string Exe => Assembly.GetEntryAssembly()!.Location;
+    /// 켜진 실행 파일. .NET 의 앱 호스트로 켜지면 어셈블리는 옆의 .dll 이고, 한 파일로 묶어 내면 자리가 비어 있다:
+    /// 그때는 이 프로세스의 실행 파일이다. Mono 에서는 프로세스가 mono 라 어셈블리의 .exe 를 쓴다.
+    internal static string Exe => Assembly.GetEntryAssembly()!.Location is { } location
+        && location.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? location : Environment.ProcessPath!;
     static string Here => Path.GetDirectoryName(Exe)!;
 
     /// 설치 자리로 옮기지 못한 까닭. 옮길 일이 없었으면 null.
