@@ -127,6 +127,13 @@ internal static class Setup
         {
             if (Directory.Exists(place)) Directory.Delete(place, true);
         }
+        catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && Same(Here, place))
+        {
+            // 윈도우는 켜져 있는 이 실행 파일을 못 지운다: 이 프로세스가 끝나면 지우도록 PowerShell 에 맡긴다.
+            var script = $"Wait-Process -Id {Process.GetCurrentProcess().Id} -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '{place.Replace("'", "''")}' -Recurse -Force";
+            Process.Start(new ProcessStartInfo("powershell.exe", $"-NoProfile -NonInteractive -Command \"{script}\"") { UseShellExecute = false, CreateNoWindow = true })!.Dispose();
+            Console.WriteLine($"[setup] 켜져 있는 프로그램 파일은 끝난 뒤 지운다 {place}: {ex.Message}");
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Console.WriteLine($"[setup] 프로그램 파일을 지우지 못했다 {place}: {ex.Message}");
