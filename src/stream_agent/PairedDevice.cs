@@ -98,7 +98,6 @@ internal static class PairedDevice
 
             d.HelloAt = Now();
             var heard = d.Allowed && d.HelloAt - d.AwakeAt < Silence;
-            d.AwakeAt = d.HelloAt;
             if (!heard) d.Allowed = false;
 
             // The size of the room on screen follows whichever device is on it.
