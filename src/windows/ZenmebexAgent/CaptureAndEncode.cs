@@ -166,7 +166,7 @@ static class CaptureAndEncode
                         var next = currentBitrate;
                         if (writeMs > 4)
                         {
-                            next = Math.Max(MinBitrate, (int)(currentBitrate * 0.7));
+                            next = Math.Min(currentBitrate, Math.Max(MinBitrate, (int)(currentBitrate * 0.7)));   // never up from below the floor
                             calmWindows = 0;
                         }
                         else if (writeMs < 1 && ++calmWindows >= 5)
@@ -214,7 +214,8 @@ static class CaptureAndEncode
                         }
                         backlogBytes = netWaitTicks = frameBytes = 0;
                         frameMax = 0;
-                        convertTicks = writeTicks = latencyTicks = 0;
+                        Interlocked.Exchange(ref convertTicks, 0);
+                        writeTicks = latencyTicks = 0;
                         encoder.ResetStats();
                         droppedBusy = droppedThrottle = superseded = 0;
                         statsFrom = Stopwatch.GetTimestamp();
@@ -299,7 +300,7 @@ static class CaptureAndEncode
                         converter.Convert(frame.Surface, buffer); // blocking CPU copy
                         encoderInput = buffer;
                     }
-                    convertTicks += Stopwatch.GetTimestamp() - convertStart;
+                    Interlocked.Add(ref convertTicks, Stopwatch.GetTimestamp() - convertStart);   // the encoder's thread resets it
 
                     var displaced = encoder.Enqueue(encoderInput, now);
                     if (displaced != null)
@@ -333,6 +334,8 @@ static class CaptureAndEncode
                 ? Task.CompletedTask
                 : Task.Run(() => NetLink.WatchStallsAsync(socket, stallStop.Token));
 
+            // 화면이 멈춰 새 화면이 오지 않아도 정한 시간에 끝낸다
+            using var deadline = new System.Threading.Timer(_ => { if (DateTime.UtcNow >= stopAt) done.TrySetResult(); }, null, 500, 500);
             session.StartCapture();
             Console.WriteLine("[capture+encode] 캡처 시작 " + StreamServer.Since);
             // 캡처와 인코딩이 돌기 시작했다
