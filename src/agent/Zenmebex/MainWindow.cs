@@ -182,7 +182,8 @@ internal sealed class MainWindow : Form
         new Thread(() =>
         {
             while (calling.WaitOne())
-                BeginInvoke(ShowWindowAgain);
+                try { BeginInvoke(ShowWindowAgain); }
+                catch (InvalidOperationException) { }   // no window handle yet, or the window has closed
         })
         { IsBackground = true }.Start();
 
@@ -259,7 +260,9 @@ internal sealed class MainWindow : Form
             }
             else
             {
-                var image = new Bitmap(artwork);
+                // GDI+ reads a bitmap's stream as long as the bitmap lives: keep a copy, the stream closes here.
+                using var loaded = new Bitmap(artwork);
+                var image = new Bitmap(loaded);
                 int size = unit * 3 / 2;
                 title = new PictureBox
                 {
