@@ -342,13 +342,14 @@ internal static class TouchpadFingers
         }
 
         Pad? pad = null;
+        var buffer = IntPtr.Zero;
 
         try
         {
             uint size = 0;
             GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, IntPtr.Zero, ref size);
 
-            var buffer = Marshal.AllocHGlobal((int)size);
+            buffer = Marshal.AllocHGlobal((int)size);
             GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, buffer, ref size);
 
             var caps = new byte[64];
@@ -403,6 +404,9 @@ internal static class TouchpadFingers
         {
             Console.WriteLine($"[touchpad] 터치패드 보고를 못 읽는다: {exception.Message}");
         }
+
+        // 패드가 맡지 않은 해석 자료는 여기서 돌려준다
+        if (pad is null) Marshal.FreeHGlobal(buffer);
 
         Pads[device] = pad;
         return pad;
