@@ -6,7 +6,14 @@ static class NewerApis
     extension(Environment)
     {
         /// <summary>켠 뒤 지난 밀리초(64비트라 넘치지 않는다).</summary>
-        public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+        public static long TickCount64
+        {
+            get
+            {
+                long now = Stopwatch.GetTimestamp(), frequency = Stopwatch.Frequency;
+                return now / frequency * 1000 + now % frequency * 1000 / frequency;
+            }
+        }
     }
 
     extension(Array)
