@@ -89,6 +89,7 @@ internal static class Settings
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Console.WriteLine($"[settings] 저장하지 못했다: {ex.Message}");
+            Dirty = true;   // 다음 저장이 다시 해 본다
         }
     }
 
