@@ -199,7 +199,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         /// <summary>기기의 읽기를 처리기에 넘기고, 미루기가 끝나면 응답을 준다(정적 값은 라디오가 바로 답한다).</summary>
         internal Task<(byte[]? Value, byte? Error)> ReadAsync(GattSession session, uint offset)
         {
-            if (StaticValue != null) return Task.FromResult<(byte[]?, byte?)>((ByteBuffer.Bytes(StaticValue).Skip((int)offset).ToArray(), null));
+            if (StaticValue != null) return Task.FromResult<(byte[]?, byte?)>((ByteBuffer.Bytes(StaticValue), null));
             var request = new GattReadRequest(offset);
             var args = new GattReadRequestedEventArgs(session, request);
             ReadRequested?.Invoke(this, args);
