@@ -1,7 +1,7 @@
 // Windows 세션의 이름 붙은 커널 객체 자리에 선다(System.Threading 의 Mutex 와 EventWaitHandle, Program 과 MainWindow 가
 // 부르는 멤버만). Mono 의 이름 붙은 Mutex·EventWaitHandle 은 제 프로세스 안에서만 보여서, 두 번째 실행이 떠 있는 것을 못 본다.
 // 여기서는 세션의 런타임 폴더(XDG_RUNTIME_DIR, 없으면 임시 폴더의 windows-session-<사용자>)에 이름마다 파일을 둔다:
-//   Mutex          — flock 으로 잡은 잠금 파일. 잡은 프로세스가 끝나면(죽어도) 커널이 놓으니 객체도 사라진다.
+//   Mutex          — flock 으로 잡은 잠금 파일. 잡은 프로세스가 끝나면(죽어도) 커널이 놓으니 객체도 사라진다(Main 이 끝날 때 먼저 놓는다).
 //   EventWaitHandle — FIFO. 만든 쪽이 읽기로 열어 두고, Set 은 한 바이트를 쓴다(AutoReset: 한 번에 기다리는 하나를 깨운다).
 //                    만든 쪽이 끝나면 읽는 쪽이 없어 열리지 않으니(ENXIO) 객체도 사라진 것이다.
 using System.Runtime.InteropServices;
@@ -50,6 +50,9 @@ sealed class Mutex : IDisposable
         _fd = SessionObjects.OpenLock(name);
         if (_fd < 0) throw new IOException($"{name}: 잠금 파일을 열지 못했다({Marshal.GetLastWin32Error()})");
         createdNew = SessionObjects.flock(_fd, SessionObjects.LOCK_EX | SessionObjects.LOCK_NB) == 0;
+        // 윈도우에서는 Main 이 끝나면 프로세스도 끝나 잠금이 풀린다. Mono 는 그 뒤에도 프로세스가 수십 초 남기도 해서(시험에서 보았다)
+        // 그때 놓는다: 그사이 /restart 로 켠 새 판이 앞의 것이 아직 떠 있다고 보고 끝나지 않게.
+        if (createdNew) AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
     }
 
     /// <summary>누가 쥐고 있으면(살아 있는 프로세스가 만들었으면) 있다.</summary>
