@@ -231,6 +231,23 @@ public class DisplayTests : IDisposable
     }
 
     [Fact]
+    public void VideoAddressOnlyWithDriverAndFirewallAndNobodyElseStreaming()
+    {
+        using var agent = Prepared().Start("--ble");
+        agent.WaitFor("[BLE] advertising service", 60);
+        using var pad = new Tablet(agent, bonded: true);
+        Assert.Equal("ok", pad.SayHello("iPad", ip: "10.0.0.9"));
+        Assert.Equal("error 132", pad.Read(Tablet.Video));
+        Assert.Equal(0, Run("--install").Code);
+        var address = Tablet.Text(pad.Read(Tablet.Video)).Split(':');
+        Assert.Equal("47823", address[1]);
+        using var stream = new TcpClient("127.0.0.1", 47823);
+        stream.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(address[2]), 0, 32);
+        agent.WaitFor("[capture+encode] 캡처 시작");   // 붙인 모니터를 보는 동안(모니터가 없으면 보기가 곧 끝난다)
+        Assert.Equal("error 131", pad.Read(Tablet.Video));
+    }
+
+    [Fact]
     public void EncoderHandsBackEachFrameAsOneAccessUnitWithoutDelimiter()
     {
         var units = new List<(byte[] Unit, long At)>();

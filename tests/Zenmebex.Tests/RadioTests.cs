@@ -98,26 +98,6 @@ public class RadioTests
     }
 
     [Fact]
-    public void VideoAddressOnlyWithDriverAndFirewallAndNobodyElseStreaming()
-    {
-        using var agent = Ble(new Agent());
-        using var pad = new Tablet(agent, bonded: true);
-        Assert.Equal("ok", pad.SayHello("iPad", ip: "10.0.0.9"));
-        Assert.Equal("error 132", pad.Read(Tablet.Video));
-        using (var install = new Agent())
-        {
-            install.Env["XDG_DATA_HOME"] = agent.Home;
-            Assert.Equal(0, install.Start("--install").Wait());
-        }
-        var address = Tablet.Text(pad.Read(Tablet.Video)).Split(':');
-        Assert.Equal("47823", address[1]);
-        using var stream = new System.Net.Sockets.TcpClient("127.0.0.1", 47823);
-        stream.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(address[2]), 0, 32);
-        agent.WaitFor("[stream server] client connected");
-        Assert.Equal("error 131", pad.Read(Tablet.Video));
-    }
-
-    [Fact]
     public void PairInfoListsTheBondAndResetRemovesIt()
     {
         using var agent = new Agent();
