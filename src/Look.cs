@@ -120,11 +120,11 @@ internal static class Look
         {
             rows[index].Location = new Drawing.Point(0, y);
             rows[index].Width = Width;
-            if (rows[index] is RowPanel tail)
+            if (rows[index] is RowPanel row)
             {
-                tail.Rule = index < rows.Length - 1;
-                tail.First = index == 0;
-                tail.Last = index == rows.Length - 1;
+                row.Rule = index < rows.Length - 1;
+                row.First = index == 0;
+                row.Last = index == rows.Length - 1;
             }
             panel.Controls.Add(rows[index]);
             y += rows[index].Height;
@@ -140,7 +140,7 @@ internal static class Look
     public static WinForms.Control IconButton(string glyph, string words)
     {
         string family = new[] { "Segoe Fluent Icons", "Segoe MDL2 Assets" }
-            .FirstOrDefault(f => Drawing.FontFamily.Families.Any(family => family.Name == f));
+            .FirstOrDefault(f => Drawing.FontFamily.Families.Any(installed => installed.Name == f));
         var button = new WinForms.Label
         {
             Text = family == null ? words : glyph,

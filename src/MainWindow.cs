@@ -51,11 +51,11 @@ internal sealed class MainWindow : Form
         string near = PointerCrossing.TabletOnLeft ? "left" : "right";
         string far = PointerCrossing.TabletOnLeft ? "right" : "left";
         string kind = image ? "photo-" : "text-";
-        bool alone = PointerCrossing.Enabled && PairedDevice.InputAllowed;
+        bool canCross = PointerCrossing.Enabled && PairedDevice.InputAllowed;
         BeginInvoke(() =>
         {
             if (fromTablet) _mascot.Catch(image, kind + near, false);
-            else if (alone) _mascot.Catch(image, kind + far, true);
+            else if (canCross) _mascot.Catch(image, kind + far, true);
             else _mascot.Toss(image);
         });
     }
@@ -130,8 +130,7 @@ internal sealed class MainWindow : Form
         Fit();
 
         // --- 트레이 / tray ---
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-        using (Stream? stream = assembly.GetManifestResourceStream("zenmebex.ico"))
+        using (Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("zenmebex.ico"))
             Icon = stream is null ? SystemIcons.Application : new Icon(stream);
 
         var menu = new ContextMenuStrip();

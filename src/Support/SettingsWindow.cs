@@ -260,7 +260,7 @@ internal sealed class SettingsWindow : Form
     {
         var found = TabletPairing.Found;
         var ids = _tablets.Items.Cast<TabletChoice>().Select(c => c.Id).ToHashSet();
-        if (ids.SetEquals(found.Select(f => f.Item1))) return;
+        if (ids.SetEquals(found.Select(f => f.Id))) return;
         var keep = (_tablets.SelectedItem as TabletChoice)?.Id;
         _tablets.Items.Clear();
         foreach (var (id, name) in found) _tablets.Items.Add(new TabletChoice(id, name));
