@@ -46,8 +46,7 @@ internal static class NetLink
         try
         {
             if (WlanOpenHandle(2, IntPtr.Zero, out _, out client) != 0) return null;
-            var guid = Connected(client);
-            if (guid is not { } wifi) return null;
+            if (Connected(client) is not { } wifi) return null;
             if (WlanQueryInterface(client, ref wifi, opcode: 8, IntPtr.Zero, out _, out var data, IntPtr.Zero) != 0) return null;
             try { return (uint)Marshal.ReadInt32(data); }
             finally { WlanFreeMemory(data); }

@@ -148,10 +148,10 @@ internal static class PairedDevice
     /// The device that may drive the mouse: among the seated devices that are not phones, one that is
     /// awake and allowed first, and then the one that said hello last.
     /// </summary>
-    private static PairedDevice.Device? Owner()
+    private static Device? Owner()
     {
         var now = Now();
-        PairedDevice.Device? best = null;
+        Device? best = null;
         foreach (var d in Known.Values)
         {
             if (d.Seated && d.Phone is false && (best is null || Rank(d, now).CompareTo(Rank(best, now)) > 0)) best = d;
@@ -161,9 +161,9 @@ internal static class PairedDevice
 
     // Awake first, because a device that has gone quiet has nothing to drive any more; then whoever
     // was shown last. Strictly after, not alongside, so a resume can tell that somebody else took over.
-    private static (bool Awake, long HelloAt) Rank(PairedDevice.Device d, long now) => (d.Allowed && now - d.AwakeAt < Silence, d.HelloAt);
+    private static (bool Awake, long HelloAt) Rank(Device d, long now) => (d.Allowed && now - d.AwakeAt < Silence, d.HelloAt);
 
-    private static PairedDevice.Device Get(string id) => Known.TryGetValue(id, out var d) ? d : Known[id] = new PairedDevice.Device { Id = id };
+    private static Device Get(string id) => Known.TryGetValue(id, out var d) ? d : Known[id] = new Device { Id = id };
 
     /// <summary>
     /// Checks the rules above with its own clock. No sockets, nobody answers.

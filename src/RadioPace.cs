@@ -105,7 +105,7 @@ static class RadioPace
     static async Task TickAsync()
     {
         // 내 블루투스 마우스를 쓰지 않는데 박자를 잡고 있을 이유가 없다.
-        if (!PairedDevice.AppConnected || !RadioPace.BluetoothMouseMoved)
+        if (!PairedDevice.AppConnected || !BluetoothMouseMoved)
         {
             Release(PairedDevice.AppConnected ? "블루투스 마우스로 아이패드를 쓰지 않는다" : "아이패드 앱이 떨어졌다");
             return;

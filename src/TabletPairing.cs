@@ -128,16 +128,15 @@ internal static class TabletPairing
     private static async Task<bool> PairWithAsync(DeviceInformation device, bool needAuth = true)
     {
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        BluetoothLEDevice? sentChip = null;
+        BluetoothLEDevice? bleDevice = null;
         try
         {
-            var chip = await BluetoothLEDevice.FromIdAsync(device.Id);
-            sentChip = chip;
-            if (chip is not null)
+            bleDevice = await BluetoothLEDevice.FromIdAsync(device.Id);
+            if (bleDevice is not null)
             {
-                Console.WriteLine($"[pair] {clock.ElapsedMilliseconds}ms 시작: 링크 {chip.ConnectionStatus}, 짝 {device.Pairing.IsPaired}, " +
-                    $"보호 {device.Pairing.ProtectionLevel}, 주소 {chip.BluetoothAddress:X12}");
-                chip.ConnectionStatusChanged += (d, _) =>
+                Console.WriteLine($"[pair] {clock.ElapsedMilliseconds}ms 시작: 링크 {bleDevice.ConnectionStatus}, 짝 {device.Pairing.IsPaired}, " +
+                    $"보호 {device.Pairing.ProtectionLevel}, 주소 {bleDevice.BluetoothAddress:X12}");
+                bleDevice.ConnectionStatusChanged += (d, _) =>
                     Console.WriteLine($"[pair] {clock.ElapsedMilliseconds}ms 링크 {d.ConnectionStatus}");
             }
         }
@@ -176,7 +175,7 @@ internal static class TabletPairing
             var landed = result.Status is DevicePairingResultStatus.Paired or
                 DevicePairingResultStatus.AlreadyPaired;
             Console.WriteLine($"[pair] {clock.ElapsedMilliseconds}ms {device.Name}: {result.Status}, 쓴 보호 {result.ProtectionLevelUsed}, " +
-                $"링크 {sentChip?.ConnectionStatus.ToString() ?? "?"}");
+                $"링크 {bleDevice?.ConnectionStatus.ToString() ?? "?"}");
             var unprotected = landed && needAuth &&
                 result.Status == DevicePairingResultStatus.Paired &&
                 result.ProtectionLevelUsed == DevicePairingProtectionLevel.None;
@@ -215,7 +214,7 @@ internal static class TabletPairing
         finally
         {
             custom.PairingRequested -= onRequested;
-            sentChip?.Dispose();
+            bleDevice?.Dispose();
         }
     }
 
