@@ -81,7 +81,7 @@ internal static class ClipboardBridge
             if (image == null) return (byte[]?)null;
             using var stream = new MemoryStream();
             image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-            return (byte[]?)stream.ToArray();
+            return stream.ToArray();
         });
     }
 

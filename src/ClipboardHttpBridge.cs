@@ -4,8 +4,8 @@ using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
-/// The key-combination channel's other door. A tablet keyboard's copy and paste are a
-/// shortcut, not a picture, so they reach the agent as GET /copy/&lt;token&gt; and POST /paste/&lt;token&gt;.
+/// The picture channel's other door. Copy and paste from the Shortcuts app on the tablet are
+/// text, not a picture, so they reach the agent as GET /copy/&lt;token&gt; and POST /paste/&lt;token&gt;.
 ///
 /// The token is kept in a file, so it stays the same across restarts of the agent.
 /// </summary>

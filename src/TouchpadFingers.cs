@@ -31,7 +31,7 @@ internal static class TouchpadFingers
     // 최근 표본만 남긴다
     private static readonly Queue<(double Ms, double Travel)> _history = new();
 
-    private static readonly Dictionary<uint, (double X, bool Down)> _frame = new();
+    private static readonly Dictionary<uint, (double Y, bool Down)> _frame = new();
     private static readonly object Gate = new();
 
     private static bool _liftPending;
@@ -70,7 +70,7 @@ internal static class TouchpadFingers
 
     internal static void OnFrame(
         double nowMs,
-        IReadOnlyDictionary<uint, (double X, bool Down)> contacts)
+        IReadOnlyDictionary<uint, (double Y, bool Down)> contacts)
     {
         var next = new Dictionary<uint, double>();
 
@@ -78,7 +78,7 @@ internal static class TouchpadFingers
         {
             if (contact.Down)
             {
-                next[id] = contact.X;
+                next[id] = contact.Y;
             }
         }
 
@@ -93,11 +93,11 @@ internal static class TouchpadFingers
             double sum = 0;
             var kept = 0;
 
-            foreach (var (id, x) in next)
+            foreach (var (id, y) in next)
             {
                 if (_down.TryGetValue(id, out var earlier))
                 {
-                    sum += x - earlier;
+                    sum += y - earlier;
                     kept++;
                 }
             }
@@ -283,9 +283,9 @@ internal static class TouchpadFingers
             _remaining = pad.Fingers.Length;
         }
 
-        var already = Math.Min(_remaining, pad.Fingers.Length);
+        var inReport = Math.Min(_remaining, pad.Fingers.Length);
 
-        for (var index = 0; index < already; index++)
+        for (var index = 0; index < inReport; index++)
         {
             var link = pad.Fingers[index];
 
@@ -294,7 +294,7 @@ internal static class TouchpadFingers
                 0x01, // Generic Desktop
                 link,
                 0x31, // Y
-                out var x,
+                out var y,
                 pad.Preparsed,
                 report,
                 length) != Ok)
@@ -320,10 +320,10 @@ internal static class TouchpadFingers
             var down = HidP_GetUsages(0, 0x0D, link,
                 Usages, ref usages, pad.Preparsed, report, length) == Ok
                 && Array.IndexOf(Usages, (ushort)0x42, 0, (int)usages) >= 0; // Tip Switch
-            _frame[contactId] = (x, down);
+            _frame[contactId] = (y, down);
         }
 
-        _remaining -= already;
+        _remaining -= inReport;
         if (_remaining > 0)
         {
             return;
