@@ -46,7 +46,7 @@ static class CaptureAndEncode
         int encWidth = width;
         if (PairedDevice.Points is { } pt)
         {
-            encWidth = Math.Min(pt.Item1 * 2, width);
+            encWidth = Math.Min(pt.W * 2, width);
         }
         encWidth -= encWidth % 2;
         var encHeight = (int)Math.Round((double)encWidth * height / width);
@@ -84,11 +84,11 @@ static class CaptureAndEncode
 
             var frameCount = 0;
 
-            const int PoolWithOutDelay = 6;
+            const int TexturePoolSize = 6;
             var textures = new ConcurrentBag<ID3D11Texture2D>();
             if (zeroCopy)
             {
-                for (var i = 0; i < PoolWithOutDelay; i++) owned.Textures.Add(converter.CreateEncoderTexture());
+                for (var i = 0; i < TexturePoolSize; i++) owned.Textures.Add(converter.CreateEncoderTexture());
                 foreach (var t in owned.Textures) textures.Add(t);
                 encoder.OnTextureFree = t => textures.Add(t);
             }
@@ -192,7 +192,7 @@ static class CaptureAndEncode
                         windowFrames = 0;
                     }
 
-                    if (frameCount % QueueBudgetMs == 0)
+                    if (frameCount % 60 == 0)
                     {
                         var elapsed = (double)(Stopwatch.GetTimestamp() - statsFrom) / Stopwatch.Frequency;
                         Console.WriteLine($"[perf] {60 / elapsed:F1}fps — capture→socket {Ms(latencyTicks):F1}ms " +
@@ -202,8 +202,7 @@ static class CaptureAndEncode
                         {
                             if (NetLink.Query(socket) is { } info)
                             {
-                                var rttMs = info.RttUs / 1000d;
-                                Console.WriteLine($"[net] rtt {rttMs:F0}ms (min {info.MinRttUs / 1000d:F0}), " +
+                                Console.WriteLine($"[net] rtt {info.RttUs / 1000d:F0}ms (min {info.MinRttUs / 1000d:F0}), " +
                                     $"queue max {backlogBytes / 1024}KB, wait {Ms(netWaitTicks):F1}ms, " +
                                     $"retrans {(info.BytesRetrans - retransFrom) / 1024}KB, " +
                                     $"timeouts {info.TimeoutEpisodes - timeoutsFrom}, max frame {frameMax / 1024}KB, " +
@@ -326,7 +325,7 @@ static class CaptureAndEncode
             framePool.FrameArrived += (sender, args) => Pace();
 
             using var jigglerStop = new CancellationTokenSource();
-            var jiggleMode = jiggleMouseForTesting ? MouseJiggler.JiggleAsync(x: 2900, y: 100, token: jigglerStop.Token) : Task.CompletedTask;
+            var jiggling = jiggleMouseForTesting ? MouseJiggler.JiggleAsync(x: 2900, y: 100, token: jigglerStop.Token) : Task.CompletedTask;
             using var usePriority = StreamPriority.RaiseProcess();
             using var preventSleep = NetLink.HoldForStreaming();
             using var stallStop = new CancellationTokenSource();

@@ -93,8 +93,7 @@ internal static class StreamServer
                 }
                 Streaming = true;
                 _current = client;
-                string? peerIp = (peer as IPEndPoint)?.Address.ToString();
-                StreamingPeer = peerIp;
+                StreamingPeer = (peer as IPEndPoint)?.Address.ToString();
                 Console.WriteLine($"[stream server] client connected: {peer}");
 
                 SessionClock.Restart();

@@ -82,7 +82,7 @@ internal static class SelfUpdate
             _coming = version;
             _step = Step.Downloading;
             var build = await Http.GetByteArrayAsync(new Uri(address, offer.GetProperty("url").GetString()));
-            var sum = Hex(build);
+            var sum = Sha256Hex(build);
             if (!string.Equals(sum, offer.GetProperty("sha256").GetString(), StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"받은 {version}({build.Length} bytes)의 sha256 {sum} 이 피드와 다르다");
             File.WriteAllBytes(Staged + ".part", build);
@@ -200,7 +200,7 @@ internal static class SelfUpdate
     private static bool Newer(string candidate, string than)
         => System.Version.TryParse(candidate, out var offered) && offered > System.Version.Parse(than);
 
-    private static string Hex(byte[] data)
+    private static string Sha256Hex(byte[] data)
     {
         using var sha = SHA256.Create();
         return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
@@ -251,9 +251,9 @@ internal static class SelfUpdate
         try
         {
             if (!Newer("1.0.10", "1.0.9") || Newer("1.0.9", "1.0.10")) problems.Add("판 번호를 글자로 견준다");
-            if (Check(Version, Hex(build)) || File.Exists(Staged)) problems.Add("같은 판을 받아 둔다");
+            if (Check(Version, Sha256Hex(build)) || File.Exists(Staged)) problems.Add("같은 판을 받아 둔다");
             if (Check(next, new string('0', 64)) || File.Exists(Staged) || Ready != null) problems.Add("sha256 이 틀린 판을 받아 둔다");
-            if (!Check(next, Hex(build)) || Ready != next || !File.ReadAllBytes(Staged).SequenceEqual(build)) problems.Add("맞는 새 판을 받아 두지 않는다");
+            if (!Check(next, Sha256Hex(build)) || Ready != next || !File.ReadAllBytes(Staged).SequenceEqual(build)) problems.Add("맞는 새 판을 받아 두지 않는다");
             // 받아 둔 것은 사실 지금 판이다: 새롭지 않으니 옛 판과 함께 치워야 한다.
             File.WriteAllBytes(Old, build);
             SweepOld();
