@@ -9,15 +9,14 @@ internal static class L
         get
         {
             var number = Settings.Language;
-            if (number is >= 1 and <= 3) return Settings.Language;
-            number = System.Globalization.CultureInfo.CurrentUICulture
+            if (number is >= 1 and <= 3) return number;
+            return System.Globalization.CultureInfo.CurrentUICulture
                 .TwoLetterISOLanguageName.ToLowerInvariant() switch
                     {
                         "ko" => 1,
                         "ja" => 3,
                         _ => 2,
                     };
-            return number;
         }
     }
 

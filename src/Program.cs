@@ -130,7 +130,7 @@ internal class Program
             }
             // 설정만 지우고 가상 모니터를 남기면, 다시 설치해도 이어받을 줄을 잃은 옛 모니터가 하나 더 쌓인다.
             DisplayResolution.SetAttached(false);
-            Console.WriteLine($"  가상 모니터 분리함");
+            Console.WriteLine("  가상 모니터 분리함");
             Console.WriteLine("");
             Console.WriteLine("아이패드에서 해주셔야 하는 것:");
             Console.WriteLine("  1. 설정 > Bluetooth > 노트북 이름 옆 ⓘ > 이 기기 잊기");
@@ -496,7 +496,7 @@ internal class Program
                     return;
                 }
                 var payload = new ClipboardChannel(LocalIp(PairedDevice.IpOf(args.Session.DeviceId.Id)),
-                    47824, ClipboardImageChannel.Token,
+                    ClipboardImageChannel.Port, ClipboardImageChannel.Token,
                     LiveUi.Root == null ? null : ClipboardHttpBridge.Token,
                     SelfUpdate.Version, SelfUpdate.MinAppBuild);
                 var writer = new DataWriter();
@@ -811,8 +811,8 @@ internal class Program
     /// <summary>키보드·마우스를 받을 기기를 지금의 주인 기기로 맞춘다.</summary>
     internal static void WhoWatchesKeyboard()
     {
-        var sid = PairedDevice.OwnerId;
-        if (sid != HidPeripheral.Owner) HidPeripheral.Owner = sid;
+        var ownerId = PairedDevice.OwnerId;
+        if (ownerId != HidPeripheral.Owner) HidPeripheral.Owner = ownerId;
     }
 
     internal static void WakeUnlocked(string what)
@@ -853,7 +853,7 @@ internal class Program
     internal static bool SameSegment(string address, string? peer)
     {
         if (peer == null) return false;
-        int anchor = address.LastIndexOf('.'), tag = peer.LastIndexOf('.');
-        return anchor > 0 && tag > 0 && address.AsSpan(0, anchor).SequenceEqual(peer.AsSpan(0, tag));
+        int addressDot = address.LastIndexOf('.'), peerDot = peer.LastIndexOf('.');
+        return addressDot > 0 && peerDot > 0 && address.AsSpan(0, addressDot).SequenceEqual(peer.AsSpan(0, peerDot));
     }
 }
