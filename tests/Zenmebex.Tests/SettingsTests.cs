@@ -84,7 +84,8 @@ public class SettingsTests
         using var agent = new Agent().Start("/autostart");
         agent.WaitFor("[BLE] advertising");
         using (var pad = new Tablet(agent)) Assert.Equal("ok", pad.PairAndHello());
-        File.WriteAllText(Settings(agent), "{}");
+        // 떠 있는 것이 광고 뒤에 정한 비콘 번호를 저장하기까지 기다린다 — 그 뒤로는 --reset 이 지운 설정을 다시 쓰지 않는다.
+        Until(() => File.Exists(Settings(agent)) && !File.ReadAllText(Settings(agent)).Contains("\"BeaconId\": 0,"), agent);
         var token = Path.Combine(agent.DataDir, "shortcut-token.txt");
         Assert.True(File.Exists(token));
 
