@@ -122,7 +122,7 @@ public class SetupTests : IDisposable
 
         Tool("netsh", "advfirewall firewall add rule name=Blocked dir=in action=block protocol=TCP localport=47823");
         Assert.Equal("error 133", pad.Read(Tablet.Video));
-        Assert.Contains("[ble] 영상 주소 요청을 거절했다: 방화벽이 막음", agent.Output);
+        agent.WaitFor("[ble] 영상 주소 요청을 거절했다: 방화벽이 막음", 10);
 
         agent.WaitFor("[firewall] 기기 주소 10.9.8.7", 10);
         Assert.Matches(@"RemoteIP:\s+10\.9\.8\.7", Tool("netsh", "advfirewall firewall show rule \"name=Zenmebex peers\""));
